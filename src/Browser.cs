@@ -68,7 +68,7 @@ internal sealed class Browser
         Query.IsBookmarked = e => bookmarks.Contains(e.Key);
 
         results = new ItemPanel(root, layout, false, Open,
-            onToggle: () => Toggle(UiConfig.ResultsCollapsed), onReorder: null);
+            onCollapse: () => Toggle(UiConfig.ResultsCollapsed), reorder: null);
         // Each change to the search text filters again from the first page.
         var searchBar = new SearchBar(results, catalog, () => Filter());
         this.searchBar = searchBar;
@@ -76,7 +76,7 @@ internal sealed class Browser
         results.Frame.Saved = r => UiConfig.Save(UiConfig.ResultsRect, r, root.rect);
 
         bookmarked = new ItemPanel(root, layout, true, Open,
-            onToggle: () => Toggle(UiConfig.BookmarksCollapsed), onReorder: Reorder);
+            onCollapse: () => Toggle(UiConfig.BookmarksCollapsed), reorder: Reorder);
         var title = Ui.Label(bookmarked.Header, "Bookmarks",
             0, 0, 100, 32, 18, TextAnchor.MiddleLeft, Ui.Orange);
         var reset = Ui.Button(bookmarked.Header, "Reset layout",
@@ -268,7 +268,7 @@ internal sealed class Browser
         var query = Query.Parse(searchBar.Text, catalog);
         liveQuery = query.IsLive;
         // Section headers appear only when the option is on and sorting is by biome.
-        results.Section = UiConfig.BiomeSeparators.Value && searchBar.Sort == SortMode.Biome
+        results.Section = UiConfig.BiomeSeparators.Value && searchBar.Sort == SortMode.Progression
             ? e => Progression.Name(e.Biome) : null;
         results.Show(catalog.Sorted(searchBar.Sort).Where(query.Matches).ToList(), resetPage);
     }

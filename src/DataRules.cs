@@ -8,6 +8,9 @@ using Jotunn.Configs;
 
 namespace RecipeBrowser;
 
+/// <summary>Whether nearby chests count as held: Auto only with a craft-from-containers mod.</summary>
+internal enum ContainerMode { Auto, Always, Never }
+
 /// <summary>
 /// Filtering rules for the catalog, plus everything else that only the data layer
 /// needs from the config.

@@ -12,6 +12,10 @@ internal readonly struct ItemStack(Entry entry, int amount)
     public int Amount { get; } = amount;
 }
 
+/// What made a card: building, crafting, growing, a processing station, a source in the world, or
+/// a building's own production.
+internal enum CardKind { Build, Craft, Grow, Conversion, Source, Production }
+
 /// One card in the recipe window.
 internal sealed class RecipeCard(
     string title, string group, bool isUpgrade, Entry station, int stationLevel,

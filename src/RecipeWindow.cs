@@ -17,6 +17,9 @@ using UnityEngine.UI;
 
 namespace RecipeBrowser
 {
+    /// <summary>The window's tabs, in their order.</summary>
+    internal enum View { Recipes, Sources, Upgrades, Usages }
+
     internal sealed class RecipeWindow
     {
         // Layout, in pixels. Pad is the gap between a card's edge and

@@ -12,6 +12,9 @@ using StringComparison = System.StringComparison;
 
 namespace RecipeBrowser;
 
+// The orders the sort button cycles through, in this order.
+internal enum SortMode { Progression, Name, Mod }
+
 // The search text box with sort toggle, filter chips and live completions.
 internal sealed class SearchBar
 {

@@ -100,7 +100,7 @@ namespace RecipeBrowser
             {
                 // Upgrade cards never count. The first card with all inputs and a station in range
                 // decides the answer.
-                if (card.Kind is CardKind.Piece or CardKind.Item && !card.IsUpgrade
+                if (card.Kind is CardKind.Build or CardKind.Craft && !card.IsUpgrade
                     && HasInputs(card) && StationInRange(card, catalog, player))
                 {
                     result = true;

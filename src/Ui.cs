@@ -61,15 +61,15 @@ namespace RecipeBrowser
 
         /// <summary>A text label in the game's display face, outlined in black.</summary>
         public static Text Label(Transform parent, string text, float x, float y, float width, float height,
-            int size, TextAnchor anchor = TextAnchor.MiddleLeft, Color? colour = null)
+            int size, TextAnchor align = TextAnchor.MiddleLeft, Color? color = null)
         {
             GameObject go = Rect("Label", parent, x, y, width, height);
             Text label = go.AddComponent<Text>();
             // Averia Serif Bold is the game's own display face.
             label.font = Jotunn.Managers.GUIManager.Instance.AveriaSerifBold;
             label.fontSize = size;
-            label.alignment = anchor;
-            label.color = colour ?? Color.white;
+            label.alignment = align;
+            label.color = color ?? Color.white;
             // Long text wraps, and lines past the height are cut off.
             label.horizontalOverflow = HorizontalWrapMode.Wrap;
             label.verticalOverflow = VerticalWrapMode.Truncate;
