@@ -116,7 +116,10 @@ namespace RecipeBrowser
 
         public void Reset(Rect defaultArea)
         {
-            frame.Place(UiConfig.Load(UiConfig.WindowRect, canvas.rect, DefaultRect(defaultArea)));
+            // The saved and default rects leave out the group rows, so the shown entry's rows are
+            // added back, as Show does.
+            var r = UiConfig.Load(UiConfig.WindowRect, canvas.rect, DefaultRect(defaultArea));
+            frame.Place(new Rect(r.xMin, r.yMin, r.width, r.height + groupsHeight));
         }
 
         // The rect without the extra strip the group tabs add below them, so
