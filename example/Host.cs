@@ -123,7 +123,7 @@ public sealed class Host
                 Config[args[1], args[2]].SetSerializedValue(args[3]);
                 Frame();
                 break;
-            case "show": Print(Screen()); break;
+            case "show": Frame(); Print(Screen()); break;
             default: Print("Unknown command: " + line); break;
         }
         Vector3 to = World.Player.transform.position;
