@@ -229,8 +229,8 @@ public sealed class Host
         KeyCode button = right ? KeyCode.Mouse1 : KeyCode.Mouse0;
         Input.mousePosition = PointOn(target);
         Frame();
+        // Down and up in one frame, so a panel redrawn between them can't swallow the click.
         Input.Press(button);
-        Frame();
         Input.Release(button);
         Frame();
     }
