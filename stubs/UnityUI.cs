@@ -272,8 +272,11 @@ namespace UnityEngine.EventSystems
             press.pointerCurrentRaycast = data.pointerCurrentRaycast;
             if (press.pointerDrag && !press.dragging && Vector2.Distance(point, pressedAt) >= DragThreshold)
             {
+                // A drag begins where the button went down.
                 press.dragging = true;
+                press.position = pressedAt;
                 foreach (IBeginDragHandler h in press.pointerDrag.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(press);
+                press.position = point;
             }
             if (press.dragging && press.pointerDrag && data.delta != Vector2.zero)
                 foreach (IDragHandler h in press.pointerDrag.GetComponents<IDragHandler>()) h.OnDrag(press);
