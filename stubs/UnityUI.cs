@@ -17,7 +17,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction call in listeners.ToList()) call(); }
     }
 
@@ -25,7 +24,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T>> listeners = new();
         public void AddListener(UnityAction<T> call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T value) { foreach (UnityAction<T> call in listeners.ToList()) call(value); }
     }
 }
