@@ -184,11 +184,11 @@ public class Recipe : Object
 
 // ---- Stations ----
 
-/// Live scene components: active in the hierarchy, so inactive prefabs are never counted.
+/// Live scene components; FindObjectsByType leaves out inactive prefabs.
 internal static class SceneObjects
 {
     public static IEnumerable<T> All<T>() where T : MonoBehaviour =>
-        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(c => c && c.gameObject.activeInHierarchy);
+        Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 }
 
 public class CraftingStation : MonoBehaviour
@@ -278,9 +278,7 @@ public class Container : MonoBehaviour
     public DropTable m_defaultItems = new();
     private Inventory m_inventory;
 
-    private void Awake() => FindView();
-    private void Update() => FindView(); // picks up a view added after the container
-    private void FindView() { if (!m_nview) m_nview = GetComponent<ZNetView>(); }
+    private void Awake() => m_nview = GetComponent<ZNetView>();
 
     public Inventory GetInventory() => m_inventory ??= new Inventory(m_width, m_height);
     public bool CheckAccess(long playerID) => m_ownerID == 0 || m_ownerID == playerID;
