@@ -489,21 +489,23 @@ namespace UnityEngine
                 if (o is GameObject go) DestroyTree(go, true);
                 else if (o is Component c)
                 {
-                    if (c is MonoBehaviour b) { if (b.Running) b.Call("OnDisable"); if (b.awoken) b.Call("OnDestroy"); behaviours.Remove(b); }
+                    if (c is MonoBehaviour b) End(b);
                     c.owner.components.Remove(c);
                     c.destroyed = true;
                 }
             }
         }
 
+        private static void End(MonoBehaviour b)
+        {
+            if (b.Running) b.Call("OnDisable");
+            if (b.awoken) b.Call("OnDestroy");
+            behaviours.Remove(b);
+        }
+
         private static void DestroyTree(GameObject go, bool detach)
         {
-            foreach (MonoBehaviour b in go.components.OfType<MonoBehaviour>())
-            {
-                if (b.Running) b.Call("OnDisable");
-                if (b.awoken) b.Call("OnDestroy");
-                behaviours.Remove(b);
-            }
+            foreach (MonoBehaviour b in go.components.OfType<MonoBehaviour>()) End(b);
             foreach (Transform child in go.transform.children.ToList()) DestroyTree(child.gameObject, false);
             if (detach) go.transform.SetParent(null, false);
             foreach (Component c in go.components) c.destroyed = true;
