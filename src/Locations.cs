@@ -227,9 +227,9 @@ internal static class Locations {
       while (loading.MoveNext()) yield return loading.Current;
     }
 
-    // If another world started while this coroutine ran, the results are dropped so they cannot
-    // overwrite that world's data or cache.
-    if (scannedFor != zone) yield break;
+    // If the world was left or another world started while this coroutine ran, the results are
+    // dropped so they cannot be published or cached unfinished, nor overwrite that world's data.
+    if (!zone || scannedFor != zone) yield break;
 
     Publish(foundPlaces, foundCreatures);
     // SaveCache writes the published fields, so it must come after Publish.

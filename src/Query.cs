@@ -236,8 +236,9 @@ internal sealed class Query
             return part;
         }
 
-        // Two results are enough to tell a unique prefix from an ambiguous one.
-        List<string> matches = AllTags(catalog).Where(t => t.StartsWith(part, StringComparison.Ordinal)).Take(2).ToList();
+        // Two results are enough to tell a unique prefix from an ambiguous one. A tag can come from
+        // both the stored counts and the dynamic list, so it is counted once.
+        List<string> matches = AllTags(catalog).Where(t => t.StartsWith(part, StringComparison.Ordinal)).Distinct().Take(2).ToList();
         return matches.Count == 1 ? matches[0] : null;
     }
 

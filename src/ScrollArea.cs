@@ -12,7 +12,10 @@ internal sealed class ScrollArea : MonoBehaviour, IScrollHandler
 
     public void OnScroll(PointerEventData eventData)
     {
-        // Any y of 0 or less, a zero delta included, reports 1.
-        Scrolled?.Invoke(eventData.scrollDelta.y > 0 ? -1 : 1);
+        // A zero y, such as a sideways swipe, is no step.
+        if (eventData.scrollDelta.y != 0)
+        {
+            Scrolled?.Invoke(eventData.scrollDelta.y > 0 ? -1 : 1);
+        }
     }
 }

@@ -112,6 +112,17 @@ namespace RecipeBrowser
 
             var prefabs = scene.m_prefabs.Where(p => p).ToList();
 
+            // What an egg lying in a location grows into is found at the lowest rank where the egg
+            // lies. This comes before the drop cards, whose seeds use it.
+            foreach (var prefab in prefabs)
+            {
+                if (prefab.GetComponent<ItemDrop>() && prefab.GetComponent<EggGrow>() is {} egg && egg.m_grownPrefab is {} grown &&
+                    Locations.Places.TryGetValue(prefab.name, out var biomes) && biomes.Count > 0)
+                {
+                    Lower(grown.name, biomes.Min);
+                }
+            }
+
             // Everything that exists to be dropped rather than chosen: the log cut out in the middle of a tree and the broken pieces of
             // anything that can be destroyed.
             var fromOthers = new HashSet<GameObject>();
@@ -180,13 +191,6 @@ namespace RecipeBrowser
                 if (!prefab.GetComponent<ItemDrop>() || !Locations.Places.TryGetValue(prefab.name, out var biomes) || biomes.Count == 0)
                 {
                     continue;
-                }
-
-                // What an egg grows into is found where the egg is.
-                if (prefab.GetComponent<EggGrow>() is {} egg && egg.m_grownPrefab is {} grown)
-                {
-                    // A creature grown from an egg is found at the lowest rank where the egg lies.
-                    Lower(grown.name, biomes.Min);
                 }
 
                 if (find(prefab.name) is {} entry)

@@ -61,6 +61,20 @@ public sealed class CatalogTests : HostTest
     [Fact]
     public void BiomesComeFromVegetationSpawnsLocationsAndOverrides()
     {
+        // A chick that only hatches from an egg lying in the ruin.
+        var prefabs = Host.World.Prefabs["Boar"].transform.parent;
+        var chick = new GameObject("Chick");
+        chick.transform.SetParent(prefabs, false);
+        chick.AddComponent<Character>();
+        chick.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Host.World.Prefabs["Coal"], m_amountMin = 1, m_amountMax = 1, m_chance = 1 });
+        var egg = new GameObject("ChickEgg");
+        egg.transform.SetParent(prefabs, false);
+        egg.AddComponent<ItemDrop>();
+        egg.AddComponent<EggGrow>().m_grownPrefab = chick;
+        ZNetScene.instance.m_prefabs.AddRange(new[] { chick, egg });
+        var lying = new GameObject("ChickEgg", typeof(ZNetView));
+        lying.transform.SetParent(Host.World.Prefabs["Meadows_Ruin"].transform, false);
+
         Run("open");
         Assert.Contains(Host.Lines, l => l.Contains("unknown biome for 1"));
         Assert.DoesNotContain(Host.Lines, l => l.Contains("Unknown biome:"));
@@ -71,6 +85,7 @@ public sealed class CatalogTests : HostTest
         Assert.Equal(Progression.Meadows, Catalog().Find("RawMeat").Biome);
         Assert.Equal(Progression.BlackForest, Catalog().Find("BoneFragments").Biome);
         Assert.Equal(Progression.Meadows, Card("HardAntler", View.Sources, "Eikthyr").Seed);
+        Assert.Equal(Progression.Meadows, Card("Coal", View.Sources, "Drop · Chick").Seed);
         Assert.Equal(Progression.Plains, Catalog().Find("CopperOre").Biome);
         Assert.Contains(Host.Lines, l => l.Contains("Unknown biome: OldCoin (Old coin, ") && l.EndsWith(" · no cards"));
     }

@@ -92,6 +92,24 @@ public sealed class LocationTests : HostTest
         Assert.Equal(12, Refs.ReleaseCount - releases);
     }
 
+    [Fact]
+    public void LeavingTheWorldMidScanPublishesAndCachesNothing()
+    {
+        Run("set Biomes \"Scan locations\" false");
+        Start();
+        var ruin = Host.World.Prefabs["Meadows_Ruin"];
+        for (int i = 0; i < 9; i++)
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new Refs(ruin), m_biome = Heightmap.Biome.Meadows });
+        Run("set Biomes \"Scan locations\" true");
+
+        Object.Destroy(ZoneSystem.instance);
+        Run("wait 1");
+
+        Assert.False(Locations.Done);
+        Assert.False(Logged("cached for next start"));
+        Assert.False(File.Exists(CacheFile));
+    }
+
     [Theory]
     [InlineData("Skeleton (2)", "Skeleton")]
     [InlineData("Amber", "Amber")]
