@@ -16,6 +16,17 @@ public sealed class LocationTests : HostTest
 
     private bool Logged(string text) => Host.Lines.Any(l => l.Contains(text));
 
+    /// <summary>Starts again with the scan off and nine more ruins in the Meadows; returns the ruin.</summary>
+    private GameObject StartWithNineMoreRuins()
+    {
+        Run("set Biomes \"Scan locations\" false");
+        Start();
+        var ruin = Host.World.Prefabs["Meadows_Ruin"];
+        for (int i = 0; i < 9; i++)
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new Refs(ruin), m_biome = Heightmap.Biome.Meadows });
+        return ruin;
+    }
+
     [Fact]
     public void FirstStartScansAndCachesTheLocationsAndTheNextStartReadsTheCache()
     {
@@ -73,11 +84,7 @@ public sealed class LocationTests : HostTest
     [Fact]
     public void EnabledLocationsLoadEightAtATimeAndRoomsOnlyForTheirGeneratorsThemes()
     {
-        Run("set Biomes \"Scan locations\" false");
-        Start();
-        var ruin = Host.World.Prefabs["Meadows_Ruin"];
-        for (int i = 0; i < 9; i++)
-            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new Refs(ruin), m_biome = Heightmap.Biome.Meadows });
+        var ruin = StartWithNineMoreRuins();
         ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new Refs(ruin), m_enable = false, m_biome = Heightmap.Biome.Meadows });
         ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new Refs(ruin) });
         DungeonDB.instance.m_rooms.Add(new DungeonDB.RoomData { m_prefab = new Refs(Host.World.Prefabs["forestcrypt_room"]), m_theme = Room.Theme.Cave });
@@ -95,11 +102,7 @@ public sealed class LocationTests : HostTest
     [Fact]
     public void LeavingTheWorldMidScanPublishesAndCachesNothing()
     {
-        Run("set Biomes \"Scan locations\" false");
-        Start();
-        var ruin = Host.World.Prefabs["Meadows_Ruin"];
-        for (int i = 0; i < 9; i++)
-            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new Refs(ruin), m_biome = Heightmap.Biome.Meadows });
+        StartWithNineMoreRuins();
         Run("set Biomes \"Scan locations\" true");
 
         Object.Destroy(ZoneSystem.instance);
