@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Jotunn.Configs;
 
 namespace RecipeBrowser;
 

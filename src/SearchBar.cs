@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Jotunn.Configs;
 using Jotunn.Managers;
-
-using Object = UnityEngine.Object;
-using StringComparison = System.StringComparison;
 
 namespace RecipeBrowser;
 

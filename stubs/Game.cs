@@ -729,8 +729,3 @@ namespace SoftReferenceableAssets
         private static bool Live(Object o) => o;
     }
 }
-
-namespace GUIFramework
-{
-    internal static class Placeholder { }
-}

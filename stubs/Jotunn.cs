@@ -125,18 +125,3 @@ namespace Jotunn.Utils
         public static IEnumerable<IModPrefab> GetPrefabs() => prefabs.ToList();
     }
 }
-
-namespace Jotunn.Configs
-{
-    internal static class Placeholder { }
-}
-
-namespace Jotunn.Entities
-{
-    internal static class Placeholder { }
-}
-
-namespace Jotunn.Extensions
-{
-    internal static class Placeholder { }
-}
