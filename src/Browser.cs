@@ -70,8 +70,7 @@ internal sealed class Browser
         results = new ItemPanel(root, layout, false, Open,
             onCollapse: () => Toggle(UiConfig.ResultsCollapsed), reorder: null);
         // Each change to the search text filters again from the first page.
-        var searchBar = new SearchBar(results, catalog, () => Filter());
-        this.searchBar = searchBar;
+        searchBar = new SearchBar(results, catalog, () => Filter());
         results.LayoutHeader = searchBar.Layout;
         results.Frame.Saved = r => UiConfig.Save(UiConfig.ResultsRect, r, root.rect);
 

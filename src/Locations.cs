@@ -131,9 +131,8 @@ internal static class Locations {
       while (batch.Any(b => b.prefab.IsLoading) && Time.realtimeSinceStartup < deadline) yield return null;
 
       foreach (var (prefab, ranks) in batch) {
-        GameObject go = default;
         try {
-          if (prefab.IsLoaded && (go = prefab.Asset) is not null) scan(go, ranks);
+          if (prefab.IsLoaded && prefab.Asset is GameObject go) scan(go, ranks);
         } catch (Exception e) {
           DataConfig.Log.LogWarning($"Location {prefab.Name} skipped: {e.Message}");
         } finally {

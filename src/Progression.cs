@@ -118,7 +118,7 @@ namespace RecipeBrowser
         {
             // Matching ignores case. A null, empty or unrecognised key gives null.
             return !string.IsNullOrEmpty(key) && BossKeys.TryGetValue(key.ToLowerInvariant(), out int r)
-                ? (int?)r : null;
+                ? r : null;
         }
 
         /// <summary>"defeated_bonemass" becomes "after defeating Bonemass"; an unrecognised
@@ -192,7 +192,7 @@ namespace RecipeBrowser
 
             if (int.TryParse(text, out int number))
             {
-                return number >= 0 && number < Names.Length ? (int?)number : null;
+                return number >= 0 && number < Names.Length ? number : null;
             }
 
             for (int i = 0; i < Names.Length; i++)
@@ -309,7 +309,7 @@ namespace RecipeBrowser
             foreach (Entry e in entries)
             {
                 // Entries that no card reached and no override names are left with a null stage.
-                e.Biome = biome.TryGetValue(e, out int r) ? (int?)r : null;
+                e.Biome = biome.TryGetValue(e, out int r) ? r : null;
             }
             foreach (RecipeCard c in cards)
             {
@@ -383,7 +383,7 @@ namespace RecipeBrowser
 
         private static int? ValueOf(Entry entry)
         {
-            return entry != null && biome.TryGetValue(entry, out int r) ? (int?)r : null;
+            return entry != null && biome.TryGetValue(entry, out int r) ? r : null;
         }
 
         /// <summary>The value of a card under the current assignment; null where its
@@ -450,7 +450,7 @@ namespace RecipeBrowser
                 seed = Max(seed, tools
                     .Where(t => t.Drop.m_itemData.m_shared.m_toolTier >= card.ToolTier
                         && card.ToolDamage(t.Drop.m_itemData.m_shared.m_damages) > 0)
-                    .Select(ValueOf).Where(v => v != null).Cast<int?>().DefaultIfEmpty(null).Min());
+                    .Select(ValueOf).Where(v => v != null).DefaultIfEmpty(null).Min());
             }
 
             return seed;

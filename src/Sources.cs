@@ -288,7 +288,7 @@ namespace RecipeBrowser
             }
             var name = Filter.DisplayName(character.m_name, prefab.name);
             add(new RecipeCard($"{Drop} · {name}", Drop, false, null, 0, new List<ItemStack>(), outputs, notes)
-            { Kind = CardKind.Source, Seed = creatures.TryGetValue(prefab.name, out var where) ? where : default(int?) });
+            { Kind = CardKind.Source, Seed = creatures.TryGetValue(prefab.name, out var where) ? where : null });
         }
 
         /// <summary>Each thing a merchant sells, recorded as something that can be found, paid for with coins.</summary>
@@ -539,8 +539,8 @@ namespace RecipeBrowser
                 add(new RecipeCard($"{kind} · {named}", kind, false, null, 0, new List<ItemStack>(), outputs, notes)
                 { Kind = CardKind.Source, Seed = home, Weak = !known,
                   ToolTier = kind == Mining || kind == Chopping ? tier : 0,
-                  ToolDamage = kind == Chopping ? (System.Func<HitData.DamageTypes, float>)(d => d.m_chop) :
-                               kind == Mining ? d => d.m_pickaxe : (System.Func<HitData.DamageTypes, float>)null });
+                  ToolDamage = kind == Chopping ? d => d.m_chop :
+                               kind == Mining ? d => d.m_pickaxe : null });
             }
         }
 
