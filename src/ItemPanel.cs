@@ -72,10 +72,10 @@ internal sealed class ItemPanel
     header = (RectTransform)Ui.Rect("Header", Root.transform, Pad, Pad, 100f, HeaderHeight).transform;
     Frame.AddMoveHandle(header.gameObject);
     // rows is read at click time, so paging follows the current size.
-    previous = Ui.Button(header, "<", 0, 0, 32, 32, () => Scroll(-rows));
-    pageLabel = Ui.Label(header, "", 0, 0, 72, 32, 14, TextAnchor.MiddleCenter, Ui.Muted);
-    next = Ui.Button(header, ">", 0, 0, 32, 32, () => Scroll(rows));
-    collapse = Ui.Button(header, "–", 0, 0, 32, 32, onCollapse);
+    previous = Ui.Button(header, "<", 0, 0, 32, RowHeight, () => Scroll(-rows));
+    pageLabel = Ui.Label(header, "", 0, 0, 72, RowHeight, 14, TextAnchor.MiddleCenter, Ui.Muted);
+    next = Ui.Button(header, ">", 0, 0, 32, RowHeight, () => Scroll(rows));
+    collapse = Ui.Button(header, "–", 0, 0, CollapseWidth, RowHeight, onCollapse);
 
     grid = (RectTransform)Ui.Rect("Grid", Root.transform, Pad, Pad + HeaderHeight, 100f, 100f).transform;
     grid.gameObject.AddComponent<Image>().color = Color.clear;
@@ -93,7 +93,7 @@ internal sealed class ItemPanel
     float inner = columns * cell;
     // This is the width left for other header controls beside the pager and collapse button. An
     // inner width of 500 leaves 316.
-    HeaderWidth = inner - PagerWidth - 32f - 12f;
+    HeaderWidth = inner - PagerWidth - CollapseWidth - 12f;
     // The header height depends on the width and is subtracted before rows are counted, so this
     // call must follow the column count.
     float headerHeight = LayoutHeader(inner);
@@ -101,11 +101,11 @@ internal sealed class ItemPanel
     rows = Mathf.Clamp(Mathf.FloorToInt((desired.height - 2 * Pad - headerHeight) / cell + 0.01f), 1, MaxCells);
 
     Ui.Place(header.gameObject, Root.transform, Pad, Pad, inner, headerHeight);
-    float pagerRight = inner - 32 - 6;
-    Ui.Place(previous.gameObject, header, pagerRight - PagerWidth, 0, 32, 32);
-    Ui.Place(pageLabel.gameObject, header, pagerRight - PagerWidth + 34, 0, 72, 32);
-    Ui.Place(next.gameObject, header, pagerRight - 32, 0, 32, 32);
-    Ui.Place(collapse.gameObject, header, inner - 32, 0, 32, 32);
+    float pagerRight = inner - CollapseWidth - 6;
+    Ui.Place(previous.gameObject, header, pagerRight - PagerWidth, 0, 32, RowHeight);
+    Ui.Place(pageLabel.gameObject, header, pagerRight - PagerWidth + 34, 0, 72, RowHeight);
+    Ui.Place(next.gameObject, header, pagerRight - 32, 0, 32, RowHeight);
+    Ui.Place(collapse.gameObject, header, inner - CollapseWidth, 0, CollapseWidth, RowHeight);
     Ui.Place(grid.gameObject, Root.transform, Pad, Pad + headerHeight, inner, rows * cell);
     // Every placement rebuilds or refreshes the slots as a side effect.
     BuildSlots();

@@ -62,7 +62,7 @@ namespace RecipeBrowser
 
             handle = Ui.Rect("Handle", Root.transform, 0, 0, MinWidth, TabsTop);
             title = Ui.Label(Root.transform, "", Pad, Pad, 100, 34, 22, align: TextAnchor.MiddleLeft, color: Ui.Orange);
-            back = Ui.Button(Root.transform, "Back", 0, Pad, GroupsTop, 30, Back);
+            back = Ui.Button(Root.transform, "Back", 0, Pad, 90, 30, Back);
             close = Ui.Button(Root.transform, "×", 0, Pad, 34, 30, Close);
             foreach (var (view, name) in Views)
                 viewTabs[view] = Ui.Button(Root.transform, "", 0, TabsTop, 100, TabHeight, () => Show(current.Value.entry, view, false));

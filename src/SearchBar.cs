@@ -54,16 +54,16 @@ internal sealed class SearchBar
         this.catalog = catalog;
         this.changed = changed;
 
-        GameObject field = GUIManager.Instance.CreateInputField(panel.Header, Vector2.zero, Vector2.zero, Vector2.zero, InputField.ContentType.Standard, "Search… (#tag, @mod, -exclude, ^ingredient, a|b)", 18, 300, ClearWidth);
+        GameObject field = GUIManager.Instance.CreateInputField(panel.Header, Vector2.zero, Vector2.zero, Vector2.zero, InputField.ContentType.Standard, "Search… (#tag, @mod, -exclude, ^ingredient, a|b)", 18, 300, ItemPanel.RowHeight);
         input = field.GetComponent<InputField>();
         // Set before the listener is added, so restoring the text does not fire OnTextChanged or
         // the changed callback.
         input.text = lastText;
         input.onValueChanged.AddListener(_ => OnTextChanged());
 
-        clear = Ui.Button(panel.Header, "×", 0, 0, ClearWidth, ClearWidth, Clear);
+        clear = Ui.Button(panel.Header, "×", 0, 0, ClearWidth, ItemPanel.RowHeight, Clear);
 
-        sort = Ui.Button(panel.Header, SortLabels[Sort], 0, 0, SortWidth, ClearWidth, CycleSort);
+        sort = Ui.Button(panel.Header, SortLabels[Sort], 0, 0, SortWidth, ItemPanel.RowHeight, CycleSort);
         sort.GetComponentInChildren<Text>().fontSize = 14;
 
         foreach ((string tag, string label) in Tags.Chips)
@@ -92,11 +92,11 @@ internal sealed class SearchBar
         // The field takes what is left after sort, clear and gaps, but never less than 120. A
         // header of 600 gives 600 - 140 - 32 - 8 = 420.
         float w = Mathf.Max(120, panel.HeaderWidth - SortWidth - ClearWidth - 8);
-        Ui.Place(input.gameObject, panel.Header, 0, 0, w, ClearWidth);
-        Ui.Place(clear.gameObject, panel.Header, w + 2, 0, ClearWidth, ClearWidth);
+        Ui.Place(input.gameObject, panel.Header, 0, 0, w, ItemPanel.RowHeight);
+        Ui.Place(clear.gameObject, panel.Header, w + 2, 0, ClearWidth, ItemPanel.RowHeight);
         // Moves past the clear button (32) and its 2 gap, so sort starts at field width + 40.
         w += 34;
-        Ui.Place(sort.gameObject, panel.Header, w + 6, 0, SortWidth, ClearWidth);
+        Ui.Place(sort.gameObject, panel.Header, w + 6, 0, SortWidth, ItemPanel.RowHeight);
 
         float x = 0, row = 38;
         foreach ((Button button, _, float width) in chips)

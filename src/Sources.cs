@@ -300,9 +300,9 @@ namespace RecipeBrowser
             // The location table wins. The name checks run in this order, so a name matching more
             // than one takes the first.
             var place = biomes != null && biomes.Count > 0 ? biomes.Min :
-                name.Contains("haldor") ? 1 :
-                name.Contains("hildir") ? 0 :
-                name.Contains("bogwitch") ? 2 : (int?)null;
+                name.Contains("haldor") ? Progression.BlackForest :
+                name.Contains("hildir") ? Progression.Meadows :
+                name.Contains("bogwitch") ? Progression.Swamp : (int?)null;
             var trade = Filter.DisplayName(trader.m_name, prefab.name);
             // When Coins is unknown, trade cards have no input.
             var coins = find("Coins");
