@@ -162,14 +162,14 @@ internal sealed class Browser
 
     private void ApplyCollapsed()
     {
-        var res = UiConfig.ResultsCollapsed.Value;
-        var bm = UiConfig.BookmarksCollapsed.Value;
+        var resultsCollapsed = UiConfig.ResultsCollapsed.Value;
+        var bookmarksCollapsed = UiConfig.BookmarksCollapsed.Value;
         // While visible, each side shows either its panel or its bar, never both. While hidden, it
         // shows neither.
-        results.Root.SetActive(visible && !res);
-        bookmarked.Root.SetActive(visible && !bm);
-        resultsBar.SetActive(visible && res);
-        bookmarksBar.SetActive(visible && bm);
+        results.Root.SetActive(visible && !resultsCollapsed);
+        bookmarked.Root.SetActive(visible && !bookmarksCollapsed);
+        resultsBar.SetActive(visible && resultsCollapsed);
+        bookmarksBar.SetActive(visible && bookmarksCollapsed);
     }
 
     /// If either panel is open, both collapse. Only once both are collapsed does it

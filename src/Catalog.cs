@@ -74,8 +74,8 @@ internal sealed class Catalog
                 buildable.Add(piece.name);
                 // The "is { }" pattern tests only for C# null, so a destroyed Unity object still
                 // matches; the trailing bool check uses Unity's own null test to drop it.
-                if (piece.GetComponent<StationExtension>() is { m_craftingStation: { } showingStation } && showingStation)
-                    stationOfPiece.Add((piece.name, showingStation.name));
+                if (piece.GetComponent<StationExtension>() is { m_craftingStation: { } extendedStation } && extendedStation)
+                    stationOfPiece.Add((piece.name, extendedStation.name));
                 var reject = filter.RejectPiece(piece, ModOf(piece.name) == Vanilla);
                 if (reject is null) { AddPieceRecipe(piece, drop); continue; }
                 filter.Hide(piece.name, piece.m_name, reject);
@@ -87,9 +87,9 @@ internal sealed class Catalog
             AddCraftingRecipes(recipe);
 
         // Fermenter, smelter, kiln and cooking station conversions are not crafting recipes; they live on the prefabs.
-        var processors = 0;
+        var skippedProcessors = 0;
         foreach (var prefab in scene.m_prefabs.Where(p => p))
-            if (!AddConversions(prefab)) processors++;
+            if (!AddConversions(prefab)) skippedProcessors++;
 
         // What the world gives for free: pickable pickups and destructibles, the vegetation the terrain and forest paint, and the fish and animals that spawn by biome.
         var worldSources = new Sources(scene, Find, cards.Add);
@@ -103,18 +103,18 @@ internal sealed class Catalog
         // recipe cards.
         AssignTags();
         // Station extensions, grouped by the station they extend.
-        var aliases = new Dictionary<Entry, List<Entry>>();
+        var extensions = new Dictionary<Entry, List<Entry>>();
         foreach (var (pieceKey, stationKey) in stationOfPiece)
         {
             var piece = Find(pieceKey);
             if (piece is null) continue;
             var station = Find(stationKey);
             if (station is null) continue;
-            if (!aliases.TryGetValue(station, out var list)) list = aliases[station] = new List<Entry>();
+            if (!extensions.TryGetValue(station, out var list)) list = extensions[station] = new List<Entry>();
             list.Add(piece);
         }
         // Biome tags go on afterwards so the map can be filtered by where things can be found.
-        Progression.Assign(entries.Values, cards, aliases, Progression.Overrides());
+        Progression.Assign(entries.Values, cards, extensions, Progression.Overrides());
         foreach (var entry in entries.Values) entry.Tags.Add(Progression.Tag(entry.Biome));
 
         // Where things grow, drop or appear first.
@@ -133,7 +133,7 @@ internal sealed class Catalog
             $"Catalog: {All.Count} entries, {cards.Count} cards, {BuildMilliseconds} ms. " +
             $"Vegetation {worldSources.VegetationCount}, creatures with biome {worldSources.CreatureCount}, " +
             $"unknown biome for {All.Count(e => e.Biome is null)}. " +
-            $"Skipped {processors} processing prefabs not in any piece table. " +
+            $"Skipped {skippedProcessors} processing prefabs not in any piece table. " +
             (Locations.Done ? $"Locations: {Locations.Places.Count} prefabs." : "Locations are still loading (chests only by name for now)."));
         DataConfig.Log.LogInfo("Hidden: " + filter.Summary());
         // Biomes are checked only once locations have loaded, because until then a missing biome

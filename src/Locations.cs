@@ -190,7 +190,7 @@ internal static class Locations {
     Action<GameObject, List<int>> scan =
         (go, ranks) => ScanPrefab(go, ranks, foundPlaces, foundCreatures);
 
-    Action<GameObject, List<int>> scanRoom =
+    Action<GameObject, List<int>> scanLocation =
         (go, ranks) => {
           ScanPrefab(go, ranks, foundPlaces, foundCreatures);
           foreach (DungeonGenerator gen in go.GetComponentsInChildren<DungeonGenerator>(true)) {
@@ -206,7 +206,7 @@ internal static class Locations {
 
     // Locations must be scanned before rooms. Room ranks come from the themes of the
     // DungeonGenerators collected in this pass.
-    IEnumerator loading = Load(zoneWork, scanRoom);
+    IEnumerator loading = Load(zoneWork, scanLocation);
     while (loading.MoveNext()) yield return loading.Current;
 
     int roomCount = 0;

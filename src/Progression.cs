@@ -125,14 +125,14 @@ namespace RecipeBrowser
         /// key is shown with a "key:" prefix.</summary>
         public static string KeyLabel(string key)
         {
-            int? id = FromKey(key);
-            if (id == null)
+            int? rank = FromKey(key);
+            if (rank == null)
             {
                 return "key: " + key;
             }
             // The ocean has no boss, so the names after it sit one place lower.
-            int earned = id.Value > Ocean ? id.Value - 1 : id.Value;
-            return "after defeating " + BossNames[earned];
+            int boss = rank.Value > Ocean ? rank.Value - 1 : rank.Value;
+            return "after defeating " + BossNames[boss];
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace RecipeBrowser
     internal sealed class Sources
     {
         /// <summary>Where pieces of the world give things: picking, hitting a rock or a tree, and breaking things.</summary>
-        private const string Harvest = "Pickup", Mining = "Mining", Chopping = "Chopping", Breaking = "Breaking";
+        private const string Pickup = "Pickup", Mining = "Mining", Chopping = "Chopping", Breaking = "Breaking";
 
         /// <summary>Things found inside chests and other containers.</summary>
         private const string Chest = "Chest";
@@ -303,7 +303,7 @@ namespace RecipeBrowser
                 name.Contains("haldor") ? Progression.BlackForest :
                 name.Contains("hildir") ? Progression.Meadows :
                 name.Contains("bogwitch") ? Progression.Swamp : (int?)null;
-            var trade = Filter.DisplayName(trader.m_name, prefab.name);
+            var traderName = Filter.DisplayName(trader.m_name, prefab.name);
             // When Coins is unknown, trade cards have no input.
             var coins = find("Coins");
             foreach (var item in trader.m_items.Where(i => i.m_prefab))
@@ -318,7 +318,7 @@ namespace RecipeBrowser
                     notes.Add("Requires: " + Progression.KeyLabel(item.m_requiredGlobalKey));
                 }
                 // A trade's seed is the later of the merchant's place and the item's required key.
-                add(new RecipeCard($"{Trade} · {trade}", Trade, false, null, 0,
+                add(new RecipeCard($"{Trade} · {traderName}", Trade, false, null, 0,
                     coins == null ? new List<ItemStack>() : new List<ItemStack> { new ItemStack(coins, item.m_price) },
                     new List<ItemStack> { new ItemStack(entry, Mathf.Max(1, item.m_stack)) },
                     notes)
@@ -376,9 +376,9 @@ namespace RecipeBrowser
                 { Kind = CardKind.Production });
             }
             // An incinerator turns any one of its ingredients into the result.
-            if (prefab.GetComponent<Incinerator>() is {} hearth && hearth.m_conversions != null)
+            if (prefab.GetComponent<Incinerator>() is {} incinerator && incinerator.m_conversions != null)
             {
-                foreach (var conversion in hearth.m_conversions.Where(c => c.m_result && find(c.m_result.name) != null))
+                foreach (var conversion in incinerator.m_conversions.Where(c => c.m_result && find(c.m_result.name) != null))
                 {
                     var takes = conversion.m_requirements.Where(q => q.m_resItem && find(q.m_resItem.name) != null)
                                           .Select(q => new ItemStack(find(q.m_resItem.name), q.m_amount)).ToList();
@@ -417,12 +417,12 @@ namespace RecipeBrowser
                     named ??= Named(pickable.m_overrideName);
                     if (pickable.m_itemPrefab && find(pickable.m_itemPrefab.name) is {} picked)
                     {
-                        Gather(Harvest, 0).outputs.Add(new ItemStack(picked, Mathf.Max(1, pickable.m_amount)));
+                        Gather(Pickup, 0).outputs.Add(new ItemStack(picked, Mathf.Max(1, pickable.m_amount)));
                         named ??= picked.Name;
                     }
                     // This entry can stay empty when the item is unknown. Empty kinds are skipped
                     // when the cards are made.
-                    var entry = Gather(Harvest, 0);
+                    var entry = Gather(Pickup, 0);
                     AddTable(pickable.m_extraDrops, entry.outputs, entry.notes);
                 }
                 if (go.GetComponent<MineRock>() is {} rock)
