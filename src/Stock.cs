@@ -170,10 +170,9 @@ namespace RecipeBrowser
         /// </summary>
         static bool HasInputs(RecipeCard card) =>
             card.Inputs.Count == 0
-                ? true
-                : card.OnlyOneIngredient
+                || (card.OnlyOneIngredient
                     ? card.Inputs.Any(i => Count(i.Entry) >= i.Amount)
-                    : card.Inputs.All(i => Count(i.Entry) >= i.Amount);
+                    : card.Inputs.All(i => Count(i.Entry) >= i.Amount));
 
         static bool StationInRange(RecipeCard card, Catalog catalog, Player player)
         {
